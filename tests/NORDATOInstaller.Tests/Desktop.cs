@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Nordato.Installer.Tests
+{
+    /// <summary>
+    /// Plays the user at the desktop: runs the forms' messages on the test's thread, reads and closes each
+    /// message box as it opens (answering Yes/No boxes with Answer), and keeps every test in a folder of its own.
+    /// </summary>
+    internal sealed class Desktop : IDisposable
+    {
+        private static readonly FieldInfo MessageText = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic).GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+        private readonly string previousDirectory = Environment.CurrentDirectory;
+
+        public List<string> Messages { get; } = new List<string>();
+        public DialogResult Answer { get; set; } = DialogResult.Yes;
+        public string Folder { get; }
+
+        static Desktop()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "nordato-tests-" + Guid.NewGuid().ToString("N"), "registry"));
+        }
+
+        public Desktop()
+        {
+            this.Folder = Path.Combine(Path.GetTempPath(), "nordato-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(this.Folder);
+            Environment.CurrentDirectory = this.Folder;
+            this.timer.Tick += (sender, e) => this.CloseMessageBoxes();
+            this.timer.Start();
+        }
+
+        public MAIN StartMain(string instance)
+        {
+            MAIN main = new MAIN();
+            this.Find<TextBox>(main, "txtServerName").Text = instance;
+            main.Show();
+            this.WaitFor(() => this.Find<Button>(main, "btnRefresh").Enabled);
+            return main;
+        }
+
+        public T Find<T>(Control form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true).Single();
+        }
+
+        public string Click(Control form, string button)
+        {
+            int before = this.Messages.Count;
+            this.Find<Button>(form, button).PerformClick();
+            this.WaitFor(() => this.Messages.Count > before);
+            return this.Messages[before];
+        }
+
+        public void WaitFor(Func<bool> condition, int seconds = 120)
+        {
+            DateTime until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > until) throw new TimeoutException("Messages so far: " + string.Join(" | ", this.Messages));
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        private void CloseMessageBoxes()
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Visible && MessageText.DeclaringType.IsInstanceOfType(f)).ToList())
+            {
+                MessageBoxButtons buttons = (MessageBoxButtons)box.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                this.Messages.Add((string)MessageText.GetValue(box));
+                box.DialogResult = buttons == MessageBoxButtons.YesNo ? this.Answer : DialogResult.OK;
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+            this.timer.Dispose();
+            Environment.CurrentDirectory = this.previousDirectory;
+        }
+    }
+}
