@@ -26,13 +26,22 @@ namespace Nordato.Installer.Tests
 
         static Desktop()
         {
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "nordato-tests-" + Guid.NewGuid().ToString("N"), "registry"));
+            string root = Path.Combine(Path.GetTempPath(), "nordato-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "ntlm.txt"), "NORDATO:tester:secret\n");
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "registry"));
+            Environment.SetEnvironmentVariable("NTLM_USER_FILE", Path.Combine(root, "ntlm.txt"));
+            Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
         public Desktop()
         {
             this.Folder = Path.Combine(Path.GetTempPath(), "nordato-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(this.Folder);
+            // Each test is a fresh start of the program: Mono keeps registry keys that a process opened and never
+            // closed, so drop what an earlier test left, to see what the stand-ins' processes have written since.
+            Type keyHandler = typeof(Microsoft.Win32.RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            foreach (string cache in new[] { "key_to_handler", "dir_to_handler" }) ((System.Collections.Hashtable)keyHandler.GetField(cache, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             Environment.CurrentDirectory = this.Folder;
             this.timer.Tick += (sender, e) => this.CloseMessageBoxes();
             this.timer.Start();
