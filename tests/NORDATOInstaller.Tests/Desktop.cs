@@ -64,12 +64,23 @@ namespace Nordato.Installer.Tests
         public string Click(Control form, string button)
         {
             int before = this.Messages.Count;
-            this.Find<Button>(form, button).PerformClick();
+            this.Press(form, button);
             this.WaitFor(() => this.Messages.Count > before);
             return this.Messages[before];
         }
 
-        public void WaitFor(Func<bool> condition, int seconds = 120)
+        // As the user does: brings the button's tab to the front, then clicks it.
+        public void Press(Control form, string button)
+        {
+            Button target = this.Find<Button>(form, button);
+            for (Control parent = target.Parent; parent != null; parent = parent.Parent)
+            {
+                if (parent is TabPage page) ((TabControl)page.Parent).SelectedTab = page;
+            }
+            target.PerformClick();
+        }
+
+        public void WaitFor(Func<bool> condition, int seconds = 60)
         {
             DateTime until = DateTime.Now.AddSeconds(seconds);
             while (!condition())
