@@ -12,16 +12,16 @@ namespace Nordato.Installer.Tests
 {
     /// <summary>
     /// Plays the user at the desktop: runs the forms' messages on the test's thread, reads and closes each
-    /// message box as it opens (answering Yes/No boxes with Answer), and keeps every test in a folder of its own.
+    /// message box as it opens, works the dialogs that the program shows, and keeps every test in a folder of its own.
     /// </summary>
     internal sealed class Desktop : IDisposable
     {
         private static readonly FieldInfo MessageText = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic).GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+        private readonly System.Windows.Forms.Timer dialogTimer = new System.Windows.Forms.Timer { Interval = 50 };
         private readonly string previousDirectory = Environment.CurrentDirectory;
 
         public List<string> Messages { get; } = new List<string>();
-        public DialogResult Answer { get; set; } = DialogResult.Yes;
         public string Folder { get; }
 
         static Desktop()
@@ -45,6 +45,23 @@ namespace Nordato.Installer.Tests
             Environment.CurrentDirectory = this.Folder;
             this.timer.Tick += (sender, e) => this.CloseMessageBoxes();
             this.timer.Start();
+        }
+
+        // Works the next dialog of type T that the program shows (modal, so on a timer of its own), then closes it.
+        public void OnDialog<T>(Action<T> work) where T : Form
+        {
+            EventHandler tick = null;
+            tick = (sender, e) =>
+            {
+                T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (dialog == null) return;
+                this.dialogTimer.Tick -= tick;
+                this.dialogTimer.Stop();
+                work(dialog);
+                dialog.Close();
+            };
+            this.dialogTimer.Tick += tick;
+            this.dialogTimer.Start();
         }
 
         public MAIN StartMain(string instance)
@@ -95,9 +112,8 @@ namespace Nordato.Installer.Tests
         {
             foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Visible && MessageText.DeclaringType.IsInstanceOfType(f)).ToList())
             {
-                MessageBoxButtons buttons = (MessageBoxButtons)box.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
                 this.Messages.Add((string)MessageText.GetValue(box));
-                box.DialogResult = buttons == MessageBoxButtons.YesNo ? this.Answer : DialogResult.OK;
+                box.DialogResult = DialogResult.OK;
             }
         }
 
@@ -105,6 +121,7 @@ namespace Nordato.Installer.Tests
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
             this.timer.Dispose();
+            this.dialogTimer.Dispose();
             Environment.CurrentDirectory = this.previousDirectory;
         }
     }

@@ -70,7 +70,7 @@ namespace Nordato.Installer
     {
 
       string Path = bePath.Text;
-      int nStart = Path.LastIndexOf("\\");
+      int nStart = Path.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
       txtDatabaseName.Text = Path.Substring(nStart + 1);
       txtDatabaseName.Text = txtDatabaseName.Text.Replace(".mdf", "");
 
