@@ -77,7 +77,7 @@ namespace Nordato.Installer {
 
                 Microsoft.Win32.RegistryView registryView = System.Environment.Is64BitOperatingSystem ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32;
                 using (Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, registryView)) {
-                    Microsoft.Win32.RegistryKey instanceKey = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", false);
+                    using (Microsoft.Win32.RegistryKey instanceKey = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", false))
 
                     if (instanceKey != null) {
                         foreach (string instanceName in instanceKey.GetValueNames()) {
@@ -322,7 +322,7 @@ namespace Nordato.Installer {
             try {
                 this.pbData.Value = 33;
                 this.btnData.Text = "Extracting...";
-                this.serverStage = Nordato.Installer.Enum.Stage.Install;
+                this.dataStage = Nordato.Installer.Enum.Stage.Install;
 
                 this.Refresh();
 
@@ -434,8 +434,8 @@ namespace Nordato.Installer {
                 this.Refresh();
 
                 if (System.Environment.Is64BitOperatingSystem) {
-                    string fileName = System.IO.Path.GetFileName(Nordato.Installer.Helpers.Manager.UriX64);
-                    string installerFilePath = System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Download, System.IO.Path.GetFileName(Nordato.Installer.Helpers.Manager.UriX64));
+                    string fileName = "SSMS-Setup-ENU.exe";
+                    string installerFilePath = System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Download, fileName);
 
                     string extractFolder = System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Extract, fileName);
                     string extractSetupPath = System.IO.Path.Combine(extractFolder, "SETUP.EXE");
@@ -570,6 +570,7 @@ namespace Nordato.Installer {
         private System.Windows.Forms.TabPage tabPage2;
         private System.Windows.Forms.Panel panel1;
         private System.Windows.Forms.Button btnShowDownloads;
+        private System.Windows.Forms.Button btnCleanup;
         private System.Windows.Forms.Button btnRestartServer;
         private System.Windows.Forms.Button btnAttachDatabase;
         private System.Windows.Forms.TextBox txtServerName;
@@ -606,6 +607,7 @@ namespace Nordato.Installer {
             this.btnAttachDatabase = new System.Windows.Forms.Button();
             this.panel1 = new System.Windows.Forms.Panel();
             this.btnShowDownloads = new System.Windows.Forms.Button();
+            this.btnCleanup = new System.Windows.Forms.Button();
             this.toolTip1 = new System.Windows.Forms.ToolTip(this.components);
             this.tabControl1.SuspendLayout();
             this.tabPage1.SuspendLayout();
@@ -836,6 +838,7 @@ namespace Nordato.Installer {
             // panel1
             // 
             this.panel1.Controls.Add(this.btnShowDownloads);
+            this.panel1.Controls.Add(this.btnCleanup);
             this.panel1.Controls.Add(this.btnClose);
             this.panel1.Dock = System.Windows.Forms.DockStyle.Bottom;
             this.panel1.Location = new System.Drawing.Point(0, 119);
@@ -853,6 +856,16 @@ namespace Nordato.Installer {
             this.btnShowDownloads.Text = "Downloads";
             this.btnShowDownloads.UseVisualStyleBackColor = true;
             this.btnShowDownloads.Click += new System.EventHandler(this.btnShowDownloads_Click);
+            // 
+            // btnCleanup
+            // 
+            this.btnCleanup.Location = new System.Drawing.Point(78, 3);
+            this.btnCleanup.Name = "btnCleanup";
+            this.btnCleanup.Size = new System.Drawing.Size(70, 23);
+            this.btnCleanup.TabIndex = 0;
+            this.btnCleanup.Text = "Cleanup";
+            this.btnCleanup.UseVisualStyleBackColor = true;
+            this.btnCleanup.Click += new System.EventHandler(this.btnCleanup_Click);
             // 
             // MAIN
             // 

@@ -40,6 +40,8 @@ namespace Stubs.SqlServr
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
+                // Reset, not close, the connections when the process ends, as Mono's client only sees a reset one as dead.
+                client.LingerState = new LingerOption(true, 0);
                 new Thread(() => new Session(client, catalog, instance).Run()) { IsBackground = true }.Start();
             }
         }

@@ -138,9 +138,22 @@ namespace Stubs.SqlServr
             tokens.EnvChange(4, "4096", "4096");
             Version version = new Version(this.catalog.Version);
             tokens.LoginAck(new[] { (byte)version.Major, (byte)version.Minor, (byte)(version.Build >> 8), (byte)version.Build });
+            if (SessionRecoveryRequested(login)) tokens.SessionRecoveryAck();
             tokens.Done(DoneToken, 0, 0);
             this.Send(tokens.ToArray());
             return true;
+        }
+
+        // Session recovery (feature 0x01 of LOGIN7's FeatureExt) lets the client reconnect a pooled connection
+        // that a restart broke, as SQL Server 2019 does; the other features requested are not acknowledged.
+        private static bool SessionRecoveryRequested(byte[] login)
+        {
+            if ((login[27] & 0x10) == 0) return false;
+            for (int position = BitConverter.ToInt32(login, BitConverter.ToUInt16(login, 56)); login[position] != 0xFF; position += 5 + BitConverter.ToInt32(login, position + 1))
+            {
+                if (login[position] == 0x01) return true;
+            }
+            return false;
         }
 
         private void Batch(byte[] message)

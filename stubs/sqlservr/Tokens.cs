@@ -70,6 +70,12 @@ namespace Stubs.SqlServr
             });
         }
 
+        // FEATUREEXTACK (0xAE) for session recovery, with an empty initial session state.
+        public void SessionRecoveryAck()
+        {
+            this.writer.Write(new byte[] { 0xAE, 0x01, 0, 0, 0, 0, 0xFF });
+        }
+
         // ERROR (0xAA) or INFO (0xAB).
         public void Message(byte token, int number, byte severity, string text, string server)
         {

@@ -38,10 +38,6 @@ namespace Nordato.Installer.Tests
         {
             this.Folder = Path.Combine(Path.GetTempPath(), "nordato-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(this.Folder);
-            // Each test is a fresh start of the program: Mono keeps registry keys that a process opened and never
-            // closed, so drop what an earlier test left, to see what the stand-ins' processes have written since.
-            Type keyHandler = typeof(Microsoft.Win32.RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler");
-            foreach (string cache in new[] { "key_to_handler", "dir_to_handler" }) ((System.Collections.Hashtable)keyHandler.GetField(cache, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             Environment.CurrentDirectory = this.Folder;
             this.timer.Tick += (sender, e) => this.CloseMessageBoxes();
             this.timer.Start();

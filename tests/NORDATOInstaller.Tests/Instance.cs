@@ -12,10 +12,12 @@ namespace Nordato.Installer.Tests
         public string Name { get; }
         public string Data { get; }
 
-        public Instance(string name, string version = null)
+        // With install false, stands for an instance that the program itself installs.
+        public Instance(string name, string version = null, bool install = true)
         {
             this.Name = name;
             this.Data = Path.GetFullPath(Path.Combine("Microsoft SQL Server", "MSSQL15." + name, "MSSQL", "DATA"));
+            if (!install) return;
             Assert.Equal(0, Run("setup.exe", "/QS /ACTION=INSTALL /IACCEPTSQLSERVERLICENSETERMS=TRUE /FEATURES=SQLENGINE /INSTANCENAME=" + name));
             if (version == null) return;
             this.Net("STOP");

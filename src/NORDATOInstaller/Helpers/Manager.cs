@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.Configuration;
 using System.Windows.Forms;
 using Nordato.Installer.Enum;
 
@@ -14,7 +15,7 @@ namespace Nordato.Installer.Helpers
         {
             CommandLineExtract = "{0} /X:\"{1}\" /QS";
             CommandLineInstall = "/ACTION=\"Install\" /IACCEPTSQLSERVERLICENSETERMS /QS /FEATURES=\"ADV_SSMS\"";
-            if (version == ManagerVersion.MSSMSLatest) UriX64 = "https://aka.ms/ssmsfullsetup";
+            if (version == ManagerVersion.MSSMSLatest) UriX64 = ConfigurationManager.AppSettings["ManagerUri"] ?? "https://aka.ms/ssmsfullsetup";
         }
 
         private static RegistryKey managerRegistry;

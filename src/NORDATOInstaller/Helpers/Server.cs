@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -26,7 +27,7 @@ namespace Nordato.Installer.Helpers
             if (version == ServerVersion.SQLEXPRESS2019)
             {
                 Version = "15.0.2000.5";
-                UriX64 = "https://download.microsoft.com/download/7/c/1/7c14e92e-bdcb-4f89-b7cf-93543e7112d1/SQLEXPR_x64_ENU.exe";
+                UriX64 = ConfigurationManager.AppSettings["ServerUri"] ?? "https://download.microsoft.com/download/7/c/1/7c14e92e-bdcb-4f89-b7cf-93543e7112d1/SQLEXPR_x64_ENU.exe";
             }
         }
 
