@@ -34,7 +34,7 @@ namespace Stubs.SqlServr
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 
             UdpClient browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
-            new Thread(() => Browse(browser, instance, port)) { IsBackground = true }.Start();
+            new Thread(() => Browse(browser, instance, version, port)) { IsBackground = true }.Start();
 
             File.WriteAllText(Path.Combine(dataFolder, "sqlservr.pid"), System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
             while (true)
@@ -53,7 +53,7 @@ namespace Stubs.SqlServr
         }
 
         // SQL Server Resolution Protocol: CLNT_UCAST_INST (0x04, instance name, 0x00) is answered with SVR_RESP.
-        private static void Browse(UdpClient browser, string instance, int port)
+        private static void Browse(UdpClient browser, string instance, string version, int port)
         {
             while (true)
             {
@@ -63,7 +63,7 @@ namespace Stubs.SqlServr
                 string asked = Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0');
                 if (!string.Equals(asked, instance, StringComparison.OrdinalIgnoreCase)) continue;
 
-                byte[] text = Encoding.ASCII.GetBytes($"ServerName;{Environment.MachineName};InstanceName;{instance};IsClustered;No;Version;15.0.2000.5;tcp;{port};;");
+                byte[] text = Encoding.ASCII.GetBytes($"ServerName;{Environment.MachineName};InstanceName;{instance};IsClustered;No;Version;{version};tcp;{port};;");
                 byte[] response = new byte[text.Length + 3];
                 response[0] = 0x05;
                 response[1] = (byte)(text.Length & 0xFF);

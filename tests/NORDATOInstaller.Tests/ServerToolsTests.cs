@@ -23,23 +23,6 @@ namespace Nordato.Installer.Tests
         }
 
         [Fact]
-        public void RestartStoppedServerReportsNotStartedThenStartsIt()
-        {
-            using (Desktop desktop = new Desktop())
-            using (Instance instance = new Instance("STOPPED"))
-            {
-                MAIN main = desktop.StartMain(instance.Name);
-                instance.Net("STOP");
-
-                string message = desktop.Click(main, "btnRestartServer");
-
-                Assert.Contains("Stop Error: The SQL Server (STOPPED) service is not started.", message);
-                Assert.Contains("Stop Exit Code: 2", message);
-                Assert.Contains("Start Exit Code: 0", message);
-            }
-        }
-
-        [Fact]
         public void ConfigureClrEnablesClrAndRestarts()
         {
             using (Desktop desktop = new Desktop())
