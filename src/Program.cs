@@ -3,7 +3,6 @@ namespace Nordato.Installer {
         [System.STAThread]
         private static void Main() {
             System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             System.Windows.Forms.Application.Run(new Nordato.Installer.MAIN());
         }
     }

@@ -9,7 +9,7 @@ namespace Nordato.Installer.Tests
 {
     /// <summary>
     /// The download server of the tests' App.config: Python's http.server on 127.0.0.1:18081, serving the setup
-    /// stand-in as both installers and a CORE Data Package whose Database/CORE.zip holds placeholder files.
+    /// stand-in as both installers (Management Studio under the name of its public address) and a CORE Data Package whose Database/CORE.zip holds placeholder files.
     /// </summary>
     internal sealed class DownloadServer : IDisposable
     {
@@ -22,7 +22,7 @@ namespace Nordato.Installer.Tests
             Directory.CreateDirectory(this.Folder);
             string setup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setup.exe");
             File.Copy(setup, Path.Combine(this.Folder, "SQLEXPR_x64_ENU.exe"));
-            File.Copy(setup, Path.Combine(this.Folder, "SSMS-Setup-ENU.exe"));
+            File.Copy(setup, Path.Combine(this.Folder, "ssmsfullsetup"));
             using (ZipArchive package = ZipFile.Open(Path.Combine(this.Folder, "CORE Data Package.zip"), ZipArchiveMode.Create))
             using (ZipArchive database = new ZipArchive(package.CreateEntry("Database/CORE.zip").Open(), ZipArchiveMode.Create))
             {

@@ -18,6 +18,7 @@ namespace Nordato.Installer.Tests
             using (new DownloadServer())
             using (new Instance("DOWNLOADED", install: false))
             {
+                new Instance("REGISTEREDBEFORE").Dispose();
                 MAIN main = desktop.StartMain("DOWNLOADED");
 
                 desktop.Press(main, "btnServer");
@@ -76,7 +77,7 @@ namespace Nordato.Installer.Tests
             using (Desktop desktop = new Desktop())
             using (DownloadServer server = new DownloadServer())
             {
-                File.Delete(Path.Combine(server.Folder, "SSMS-Setup-ENU.exe"));
+                File.Delete(Path.Combine(server.Folder, "ssmsfullsetup"));
                 MAIN main = desktop.StartMain("NOINSTANCE");
 
                 Assert.Contains("404", desktop.Click(main, "btnManager"));
