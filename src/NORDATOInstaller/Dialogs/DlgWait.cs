@@ -6,6 +6,8 @@ namespace Nordato.Installer.Dialogs {
         public DlgWait(System.Windows.Forms.Form owner) {
             this.InitializeComponent();
             this.Show(owner);
+            this.Refresh();
+            this.lblWait.Refresh();
         }
 
         #endregion
