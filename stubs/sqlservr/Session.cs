@@ -11,7 +11,7 @@ namespace Stubs.SqlServr
     {
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private const byte DoneToken = 0xFD, DoneProcToken = 0xFE, DoneInProcToken = 0xFF;
-        private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
+        private const ushort DoneError = 0x02, DoneCount = 0x10;
 
         private readonly TcpClient client;
         private readonly NetworkStream stream;
