@@ -329,7 +329,19 @@ namespace Nordato.Installer {
                 if (!this.DataDirectoryExists()) {
                     System.IO.Directory.CreateDirectory(Nordato.Installer.Helpers.Paths.Data);
                 }
-                System.IO.Compression.ZipFile.ExtractToDirectory(this.DataFilePath(), Nordato.Installer.Helpers.Paths.Data);
+                string dataFolder = System.IO.Path.GetFullPath(Nordato.Installer.Helpers.Paths.Data) + System.IO.Path.DirectorySeparatorChar;
+                using (System.IO.Compression.ZipArchive archive = System.IO.Compression.ZipFile.OpenRead(this.DataFilePath())) {
+                    foreach (System.IO.Compression.ZipArchiveEntry entry in archive.Entries) {
+                        string entryPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(dataFolder, entry.FullName));
+                        if (!entryPath.StartsWith(dataFolder, System.StringComparison.OrdinalIgnoreCase)) {
+                            throw new System.IO.IOException("Extracting Zip entry would have resulted in a file outside the specified destination directory.");
+                        }
+                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(entryPath));
+                        if (entry.Name.Length > 0) {
+                            System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, entryPath, true);
+                        }
+                    }
+                }
 
                 this.pbData.Value = 66;
                 this.btnData.Text = "Installing...";
@@ -389,6 +401,10 @@ namespace Nordato.Installer {
             if (e.Cancelled) {
                 this.managerStage = Nordato.Installer.Enum.Stage.Inactive;
                 this.btnManager.Text = "Cancelled";
+                string installerFilePath = System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Download, "SSMS-Setup-ENU.exe");
+                if (System.IO.File.Exists(installerFilePath)) {
+                    System.IO.File.Delete(installerFilePath);
+                }
             } else if (!e.Cancelled && e.Error == null) {
                 this.pbManager.Value = 33;
                 this.managerStage = Nordato.Installer.Enum.Stage.Install;

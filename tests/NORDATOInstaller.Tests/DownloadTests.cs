@@ -40,6 +40,9 @@ namespace Nordato.Installer.Tests
             using (Instance instance = new Instance("DATAPACKAGE"))
             {
                 MAIN main = desktop.StartMain(instance.Name);
+                // What an earlier install left in the data folder: extracting again replaces it.
+                Directory.CreateDirectory(Path.Combine("Nordato", "DATA", "Database"));
+                File.WriteAllText(Path.Combine("Nordato", "DATA", "Database", "CORE.zip"), "");
 
                 desktop.Press(main, "btnData");
                 WaitForText(desktop, main, "btnData", "Installed");
@@ -90,14 +93,21 @@ namespace Nordato.Installer.Tests
             using (Desktop desktop = new Desktop())
             using (DownloadServer server = new DownloadServer())
             {
-                using (FileStream large = File.OpenWrite(Path.Combine(server.Folder, "SQLEXPR_x64_ENU.exe"))) large.SetLength(256 << 20);
+                foreach (string file in new[] { "SQLEXPR_x64_ENU.exe", "ssmsfullsetup" })
+                {
+                    using (FileStream large = File.OpenWrite(Path.Combine(server.Folder, file))) large.SetLength(256 << 20);
+                }
                 MAIN main = desktop.StartMain("NOINSTANCE");
 
-                desktop.Press(main, "btnServer");
-                desktop.Press(main, "btnServer");
-                WaitForText(desktop, main, "btnServer", "Cancelled");
+                foreach (string button in new[] { "btnServer", "btnManager" })
+                {
+                    desktop.Press(main, button);
+                    desktop.Press(main, button);
+                    WaitForText(desktop, main, button, "Cancelled");
+                }
 
                 Assert.False(File.Exists(Path.Combine("Nordato", "DOWNLOADS", "SQLEXPR_x64_ENU.exe")));
+                Assert.False(File.Exists(Path.Combine("Nordato", "DOWNLOADS", "SSMS-Setup-ENU.exe")));
             }
         }
 

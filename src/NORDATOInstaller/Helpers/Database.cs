@@ -62,7 +62,7 @@ namespace Nordato.Installer.Helpers
                         if (string.IsNullOrWhiteSpace(serverLocation))
                         {
                             MessageBox.Show("It was not possible to get the server data path.\nYou must be an SQL Server administrator to perform this operation.", "Database Attach", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            return true;
+                            return false;
                         }
 
                         ZipFile.ExtractToDirectory(Path.Combine(dataPath, "Database", $"{Name}.zip"), serverLocation);

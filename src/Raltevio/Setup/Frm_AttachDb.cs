@@ -111,7 +111,7 @@ namespace Nordato.Installer
                 {
                     rtb.Text += "Database Attach: Attempt 2\n\n";
                     Offline(cnTemp1, ref bDetachSuccess, DatabaseName);
-                    Drop(cnTemp1, ref bDropSuccess, DatabaseName);
+                    if (bDetachSuccess) Drop(cnTemp1, ref bDropSuccess, DatabaseName);
 
                     if (bDetachSuccess || bDropSuccess)
                     {
@@ -144,8 +144,8 @@ namespace Nordato.Installer
             {
 
                 rtb.Text += "Database Detach\n\n";
-                Offline(cnTemp1, ref bDropSuccess, DatabaseName);
-                Drop(cnTemp1, ref bDropSuccess, DatabaseName);
+                Offline(cnTemp1, ref bDetachSuccess, DatabaseName);
+                if (bDetachSuccess) Drop(cnTemp1, ref bDropSuccess, DatabaseName);
 
             }
 
