@@ -166,6 +166,7 @@ namespace Nordato.Installer {
                 this.ServerInstall();
             } else {
                 this.serverStage = Nordato.Installer.Enum.Stage.Inactive;
+                System.IO.File.Delete(Nordato.Installer.Helpers.Server.ServerFilePath(Nordato.Installer.Helpers.Paths.Download));
                 System.Windows.Forms.MessageBox.Show(e.Error.Message);
             }
         }
@@ -293,6 +294,7 @@ namespace Nordato.Installer {
                 this.DataInstall();
             } else {
                 this.dataStage = Nordato.Installer.Enum.Stage.Inactive;
+                System.IO.File.Delete(this.DataFilePath());
                 System.Windows.Forms.MessageBox.Show(e.Error.Message);
             }
         }
@@ -412,6 +414,7 @@ namespace Nordato.Installer {
                 this.Refresh();
             } else {
                 this.managerStage = Nordato.Installer.Enum.Stage.Inactive;
+                System.IO.File.Delete(System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Download, "SSMS-Setup-ENU.exe"));
                 System.Windows.Forms.MessageBox.Show(e.Error.Message);
             }
         }

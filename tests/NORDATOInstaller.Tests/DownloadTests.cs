@@ -84,6 +84,7 @@ namespace Nordato.Installer.Tests
                 MAIN main = desktop.StartMain("NOINSTANCE");
 
                 Assert.Contains("404", desktop.Click(main, "btnManager"));
+                Assert.False(File.Exists(Path.Combine("Nordato", "DOWNLOADS", "SSMS-Setup-ENU.exe")));
             }
         }
 
