@@ -403,10 +403,7 @@ namespace Nordato.Installer {
             if (e.Cancelled) {
                 this.managerStage = Nordato.Installer.Enum.Stage.Inactive;
                 this.btnManager.Text = "Cancelled";
-                string installerFilePath = System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Download, "SSMS-Setup-ENU.exe");
-                if (System.IO.File.Exists(installerFilePath)) {
-                    System.IO.File.Delete(installerFilePath);
-                }
+                System.IO.File.Delete(System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Download, "SSMS-Setup-ENU.exe"));
             } else if (!e.Cancelled && e.Error == null) {
                 this.pbManager.Value = 33;
                 this.managerStage = Nordato.Installer.Enum.Stage.Install;
