@@ -38,7 +38,7 @@ namespace Nordato.Installer
         private System.Windows.Forms.RadioButton radDetach;
         private System.Windows.Forms.RadioButton radAttach;
 
-    private void MAIN_Load(object sender, EventArgs e)
+    private void DlgAttachDb_Load(object sender, EventArgs e)
     {
       NameChanged();
     }
@@ -104,7 +104,7 @@ namespace Nordato.Installer
 
                 rtb.Text += "Database Attach: Attempt 1\n\n";
                 Create(cnTemp1, ref Success, DatabasePath, DatabaseName);
-                Attach(cnTemp1, ref bAttachSuccess, DatabaseName);
+                Online(cnTemp1, ref bAttachSuccess, DatabaseName);
 
 
                 if ((Success == false) || (bAttachSuccess == false))
@@ -116,7 +116,7 @@ namespace Nordato.Installer
                     if (bDetachSuccess || bDropSuccess)
                     {
                         Create(cnTemp1, ref Success, DatabasePath, DatabaseName);
-                        Attach(cnTemp1, ref bAttachSuccess, DatabaseName);
+                        Online(cnTemp1, ref bAttachSuccess, DatabaseName);
                         if ((Success == false) || (bAttachSuccess == false))
                         {
                             string LogFileName = DatabasePath.Replace(".mdf", "_log.ldf");
@@ -128,7 +128,7 @@ namespace Nordato.Installer
                                     System.IO.File.Copy(LogFileName, LogFileName + ".bak"); //copy file to new name
                                     System.IO.File.Delete(LogFileName);                     //unassociate file with SQL
                                     Create(cnTemp1, ref Success, DatabasePath, DatabaseName);
-                                    Attach(cnTemp1, ref bAttachSuccess, DatabaseName);
+                                    Online(cnTemp1, ref bAttachSuccess, DatabaseName);
                                 }
                                 catch (Exception ex) { rtb.Text += "Error creating backup of log file: \n" + ex.Message; }
 
@@ -174,9 +174,9 @@ namespace Nordato.Installer
       return value.Replace("'", "''");
     }
 
-    private bool Attach(System.Data.SqlClient.SqlConnection cnTemp1, ref bool Success, string DatabaseName)
+    private bool Online(System.Data.SqlClient.SqlConnection cnTemp1, ref bool Success, string DatabaseName)
     {
-      //Attach file
+      //Bring the database online
       try
       {
         cnTemp1.Close();
@@ -212,7 +212,7 @@ namespace Nordato.Installer
       }
       return Success;
     }
-    private bool Drop(System.Data.SqlClient.SqlConnection cnTemp1, ref bool bDetachSuccess, string DatabaseName)
+    private bool Drop(System.Data.SqlClient.SqlConnection cnTemp1, ref bool bDropSuccess, string DatabaseName)
     {
       //Drop. This does NOT delete the file
       try
@@ -223,14 +223,14 @@ namespace Nordato.Installer
           @"DROP DATABASE [" + QuoteName(DatabaseName) + "]", cnTemp1);
         cmdTemp1.ExecuteNonQuery();
         rtb.Text += @"DROP DATABASE [" + DatabaseName + "] - OK\n\n";
-          bDetachSuccess = true;
+          bDropSuccess = true;
       }
       catch (SqlException ex)
       {
         rtb.Text += @"DROP DATABASE [" + DatabaseName + "] - FAILED \n" + ex.Message + "\n\n";
-          bDetachSuccess = false;
+          bDropSuccess = false;
      }
-        return bDetachSuccess;
+        return bDropSuccess;
       }
     private bool Offline(System.Data.SqlClient.SqlConnection cnTemp1, ref bool bDetachSuccess, string DatabaseName)
     {
@@ -444,7 +444,7 @@ namespace Nordato.Installer
             this.Name = "DlgAttachDb";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Attach / Detach Database";
-            this.Load += new System.EventHandler(this.MAIN_Load);
+            this.Load += new System.EventHandler(this.DlgAttachDb_Load);
             this.groupControl3.ResumeLayout(false);
             this.groupControl3.PerformLayout();
             this.groupControl1.ResumeLayout(false);

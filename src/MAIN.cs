@@ -26,7 +26,7 @@ namespace Nordato.Installer {
 
         #region " Methods "
 
-        private void Inititalise() {
+        private void Initialise() {
             this.wait = new Nordato.Installer.Dialogs.DlgWait(this);
 
             this.btnRefresh.Enabled = false;
@@ -61,7 +61,7 @@ namespace Nordato.Installer {
         }
 
         private void RefreshChecks() {
-            this.Inititalise();
+            this.Initialise();
             this.checker.RunWorkerAsync();
         }
 
@@ -416,7 +416,7 @@ namespace Nordato.Installer {
             }
         }
 
-        private void ManagerEnabled(bool installed) {
+        private void ManagerInstalled(bool installed) {
             this.btnManager.Text = installed ? "Installed" : "Download && Install";
             this.pbManager.Value = installed ? 100 : 0;
             this.Refresh();
@@ -498,7 +498,7 @@ namespace Nordato.Installer {
                         }
                     }
 
-                    this.ManagerEnabled(Nordato.Installer.Helpers.Manager.ManagerExists());
+                    this.ManagerInstalled(Nordato.Installer.Helpers.Manager.ManagerExists());
                 } else {
                     System.Windows.Forms.MessageBox.Show("SQL Server 2019 is only supported on 64-bit machines", "Manager Download", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 }
