@@ -425,8 +425,7 @@ namespace Nordato.Installer {
         private void ManagerDownload() {
             try {
                 if (System.Environment.Is64BitOperatingSystem) {
-                    bool exists = System.IO.File.Exists(System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Download, "SSMS-Setup-ENU.exe"));
-                    if (exists) {
+                    if (System.IO.File.Exists(System.IO.Path.Combine(Nordato.Installer.Helpers.Paths.Download, "SSMS-Setup-ENU.exe"))) {
                         this.ManagerInstall();
                         return;
                     }

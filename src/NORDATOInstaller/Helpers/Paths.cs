@@ -17,7 +17,7 @@ namespace Nordato.Installer.Helpers
             Download = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "Nordato", "DOWNLOADS");
             Extract = Path.Combine(Download, "EXTRACT");
             Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "Nordato", "DATA");
-            DataUri = ConfigurationManager.AppSettings["DataUri"] ?? $"https://www.files.example/!Downloads/Data/{"CORE Data Package"}.zip";
+            DataUri = ConfigurationManager.AppSettings["DataUri"] ?? "https://www.files.example/!Downloads/Data/CORE Data Package.zip";
         }
     }
 }

@@ -47,7 +47,7 @@ namespace Nordato.Installer.Helpers
                         {
                             Version ver1 = new Version(Version);
                             Version ver2 = new Version(result.ToString());
-                            return ver2.CompareTo(ver1) < 0 ? false : true;
+                            return ver2.CompareTo(ver1) >= 0;
                         }
                         return false;
                     }
